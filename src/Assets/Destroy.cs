@@ -1,0 +1,9 @@
+using UnityEngine;
+
+public class Destroy : MonoBehaviour
+{
+    void Start()
+    {
+        Destroy(gameObject,1);
+    }
+}

@@ -149,7 +149,7 @@ public class FixtureTypeEditor
             {
                 case "dimmer":
                     if (c.strobes) o["active"] = c.active;
-                    if (c.lo != 0 || c.hi != 255) o["range"] = new List<object> { c.lo, c.hi };
+                    if (c.lo != 0 || c.hi != 255) o["range"] = new List<object> { (double)c.lo, (double)c.hi };
                     break;
                 case "strobe": o["default"] = c.def; o["active"] = c.active; break;
                 case "shutter": o["open"] = c.open; o["closed"] = c.closed; o["active"] = c.active; break;

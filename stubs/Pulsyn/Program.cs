@@ -1,7 +1,7 @@
 // Stand-in for the Pulsyn DAW plugin, for working on the simulator without a DAW.
 // Sends the rig (LIGHRIG2) at start and every second and the 512-byte DMX frame
 // about 30 times a second; takes rig edits (LIGHEDIT1) and notes (LIGHNOTE1) from
-// the simulator, and ch/rig/quit lines on standard input. Loopback only.
+// the simulator, and ch/rig/quit lines on standard input.
 //
 //   dotnet run --project stubs/Pulsyn -- [--rig FILE] [--to HOST:PORT] [--listen PORT]
 using System;
@@ -52,10 +52,9 @@ static class Program
             i++;
         }
 
-        _to = ParseLoopback(to);
-        if (_to == null)
+        if (!IPEndPoint.TryParse(to.Replace("localhost", "127.0.0.1"), out _to) || _to.Port == 0)
         {
-            Console.Error.WriteLine($"--to {to}: give a loopback address and port, e.g. 127.0.0.1:5052");
+            Console.Error.WriteLine($"--to {to}: give an address and port, e.g. 127.0.0.1:5052");
             return 2;
         }
         try
@@ -89,21 +88,6 @@ static class Program
     static void Start(ThreadStart loop, string name)
     {
         new Thread(loop) { IsBackground = true, Name = name }.Start();
-    }
-
-    static IPEndPoint ParseLoopback(string text)
-    {
-        int colon = text.LastIndexOf(':');
-        if (colon < 0 || !int.TryParse(text.Substring(colon + 1), out int port) || port < 1 || port > 65535)
-        {
-            return null;
-        }
-        string host = text.Substring(0, colon);
-        if (host == "localhost")
-        {
-            host = "127.0.0.1";
-        }
-        return IPAddress.TryParse(host, out var address) && IPAddress.IsLoopback(address) ? new IPEndPoint(address, port) : null;
     }
 
     // ---- to the simulator ----

@@ -256,11 +256,11 @@ namespace UnityEngine
             Object.FindObjectsByType<Collider>().Where(c => c.enabled && (layerMask & (1 << c.gameObject.layer)) != 0
                 && !(c.isTrigger && q == QueryTriggerInteraction.Ignore));
 
-        /// <summary>Sphere tracing along the ray; colliders that hold the start are not hit.</summary>
+        /// <summary>Sphere tracing along the ray; colliders that hold (or touch) the start are not hit.</summary>
         static bool Trace(Collider c, Vector3 origin, Vector3 dir, float radius, float maxDistance, out RaycastHit hit)
         {
             hit = default;
-            if (c.Distance(origin) <= radius) return false;
+            if (c.Distance(origin) <= radius + 1e-4f) return false;
             float t = 0f;
             for (int i = 0; i < 256 && t <= maxDistance; i++)
             {

@@ -106,16 +106,22 @@ namespace UnityEngine
         public static string dataPath => Path.Combine(AppContext.BaseDirectory, "Assets");
         public static string streamingAssetsPath => Path.Combine(dataPath, "StreamingAssets");
 
-        /// <summary>unity3d/DefaultCompany/&lt;product&gt; under the user's config folder, unless the host set another.</summary>
+        /// <summary>unity3d/DefaultCompany/&lt;product&gt; under the user's config folder, unless the host set another.
+        /// The folder is there, as Unity makes it at start.</summary>
         public static string persistentDataPath
         {
             get
             {
-                if (_persistent != null) return _persistent;
-                string config = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
-                if (string.IsNullOrEmpty(config))
-                    config = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".config");
-                return Path.Combine(config, "unity3d", companyName, productName);
+                string path = _persistent;
+                if (path == null)
+                {
+                    string config = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+                    if (string.IsNullOrEmpty(config))
+                        config = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".config");
+                    path = Path.Combine(config, "unity3d", companyName, productName);
+                }
+                Directory.CreateDirectory(path);
+                return path;
             }
             internal set => _persistent = value;
         }
@@ -154,7 +160,6 @@ namespace UnityEngine
         {
             var prefs = Read();
             prefs[key] = value;
-            Directory.CreateDirectory(Path.GetDirectoryName(File));
             System.IO.File.WriteAllText(File, prefs.ToJsonString());
         }
     }

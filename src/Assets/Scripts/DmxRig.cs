@@ -78,7 +78,7 @@ public class DmxRig : MonoBehaviour
         {
             if (string.IsNullOrEmpty(lamp.fixtureId))
                 continue;
-            if (!lamps.ContainsKey(lamp.fixtureId))
+            if (!lamps.ContainsKey(lamp.fixtureId) || lamp.spawnedByRig)
                 lamps[lamp.fixtureId] = lamp;
         }
 

@@ -280,7 +280,7 @@ namespace UnityEngine
                     co.stack.Push(nested);
                     continue;
                 }
-                co.waitingFor = y is WaitForSeconds ws ? (object)(Time.time + ws.seconds) : y;
+                co.waitingFor = y;
                 return;
             }
             co.done = true;
@@ -295,7 +295,6 @@ namespace UnityEngine
                 {
                     WaitForEndOfFrame _ => endOfFrame,
                     Coroutine other => !endOfFrame && (other.done || other.stopped),
-                    float until => !endOfFrame && Time.time >= until,
                     _ => !endOfFrame,
                 };
                 if (ready) Advance(co);

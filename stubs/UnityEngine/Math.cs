@@ -38,9 +38,7 @@ namespace UnityEngine
         public static Vector3 up => new Vector3(0f, 1f, 0f);
         public static Vector3 down => new Vector3(0f, -1f, 0f);
         public static Vector3 forward => new Vector3(0f, 0f, 1f);
-        public static Vector3 back => new Vector3(0f, 0f, -1f);
         public static Vector3 right => new Vector3(1f, 0f, 0f);
-        public static Vector3 left => new Vector3(-1f, 0f, 0f);
 
         public float magnitude => MathF.Sqrt(x * x + y * y + z * z);
         public float sqrMagnitude => x * x + y * y + z * z;
@@ -348,15 +346,12 @@ namespace UnityEngine
 
     public static class Mathf
     {
-        public const float PI = MathF.PI;
         public const float Deg2Rad = MathF.PI / 180f;
         public const float Rad2Deg = 180f / MathF.PI;
 
         public static float Abs(float v) => MathF.Abs(v);
-        public static int Abs(int v) => Math.Abs(v);
         public static float Sqrt(float v) => MathF.Sqrt(v);
         public static float Sin(float v) => MathF.Sin(v);
-        public static float Cos(float v) => MathF.Cos(v);
         public static float Acos(float v) => MathF.Acos(v);
         public static float Asin(float v) => MathF.Asin(v);
         public static float Atan2(float y, float x) => MathF.Atan2(y, x);
@@ -365,7 +360,6 @@ namespace UnityEngine
         public static float Round(float v) => MathF.Round(v, MidpointRounding.ToEven);
         public static int RoundToInt(float v) => (int)MathF.Round(v, MidpointRounding.ToEven);
         public static int CeilToInt(float v) => (int)MathF.Ceiling(v);
-        public static int FloorToInt(float v) => (int)MathF.Floor(v);
         public static float Max(float a, float b) => a > b ? a : b;
         public static int Max(int a, int b) => a > b ? a : b;
         public static float Min(float a, float b) => a < b ? a : b;
@@ -393,8 +387,7 @@ namespace UnityEngine
     {
         static readonly System.Random _rng = new System.Random();
 
-        public static float value => (float)_rng.NextDouble();
-        public static float Range(float min, float max) => min + (max - min) * value;
+        public static float Range(float min, float max) => min + (max - min) * (float)_rng.NextDouble();
         public static int Range(int min, int max) => max > min ? _rng.Next(min, max) : min;
 
         public static Vector3 insideUnitSphere

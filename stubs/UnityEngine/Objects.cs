@@ -223,7 +223,6 @@ namespace UnityEngine
             }
         }
 
-        public bool isActiveAndEnabled => Engine.IsLive(this);
     }
 
     public class MonoBehaviour : Behaviour
@@ -237,8 +236,6 @@ namespace UnityEngine
         {
             if (routine != null) routine.stopped = true;
         }
-
-        public void StopAllCoroutines() => Engine.StopCoroutines(this);
     }
 
     public sealed class Coroutine
@@ -256,13 +253,6 @@ namespace UnityEngine
     }
 
     public sealed class WaitForEndOfFrame { }
-
-    public sealed class WaitForSeconds
-    {
-        internal readonly float seconds;
-
-        public WaitForSeconds(float seconds) { this.seconds = seconds; }
-    }
 
     [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
 

@@ -34,7 +34,6 @@ namespace UnityEngine
         Material _shared, _instance;
         MaterialPropertyBlock _block;
 
-        public bool enabled { get; set; } = true;
         public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
 
         public Material sharedMaterial
@@ -81,7 +80,6 @@ namespace UnityEngine
         }
 
         public void SetPixel(int x, int y, Color c) => _pixels[y * width + x] = c;
-        public Color GetPixel(int x, int y) => _pixels[y * width + x];
         public void Apply() { }
     }
 
@@ -115,7 +113,6 @@ namespace UnityEngine
 
         public Color color { get; set; } = Color.white;
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
-        public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
     }
 
     public sealed class MaterialPropertyBlock
@@ -123,7 +120,6 @@ namespace UnityEngine
         readonly Dictionary<int, Color> _colors = new Dictionary<int, Color>();
 
         public void SetColor(int nameID, Color value) => _colors[nameID] = value;
-        public Color GetColor(int nameID) => _colors.TryGetValue(nameID, out var c) ? c : Color.clear;
 
         internal void CopyFrom(MaterialPropertyBlock other)
         {
@@ -151,7 +147,7 @@ namespace UnityEngine
             }
         }
 
-        float TanHalf => Mathf.Sin(fieldOfView * 0.5f * Mathf.Deg2Rad) / Mathf.Cos(fieldOfView * 0.5f * Mathf.Deg2Rad);
+        float TanHalf => MathF.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
         float Aspect => (float)Screen.width / Screen.height;
 
         public Ray ScreenPointToRay(Vector3 p)

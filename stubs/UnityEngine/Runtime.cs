@@ -33,7 +33,6 @@ namespace UnityEngine
         public static float unscaledTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
         public static float realtimeSinceStartup { get; private set; }
-        public static int frameCount { get; private set; }
 
         internal static void Advance(float dt)
         {
@@ -41,7 +40,6 @@ namespace UnityEngine
             time += dt;
             unscaledTime += dt;
             realtimeSinceStartup += dt;
-            frameCount++;
         }
 
         internal static void BeginFixed() => deltaTime = fixedDeltaTime;
@@ -50,7 +48,7 @@ namespace UnityEngine
 
     public static class Input
     {
-        static readonly HashSet<KeyCode> _held = new HashSet<KeyCode>(), _down = new HashSet<KeyCode>(), _up = new HashSet<KeyCode>();
+        static readonly HashSet<KeyCode> _held = new HashSet<KeyCode>(), _down = new HashSet<KeyCode>();
         internal static readonly HashSet<KeyCode> pressNext = new HashSet<KeyCode>(), releaseNext = new HashSet<KeyCode>();
         internal static Vector2 mouseDeltaNext, mouseDelta;
 
@@ -58,7 +56,6 @@ namespace UnityEngine
 
         public static bool GetKey(KeyCode key) => _held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => _down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => _up.Contains(key);
 
         /// <summary>"Mouse X" and "Mouse Y": the mouse movement of this frame, a tenth of its pixels.</summary>
         public static float GetAxis(string axisName) =>
@@ -67,9 +64,8 @@ namespace UnityEngine
         internal static void BeginFrame()
         {
             _down.Clear();
-            _up.Clear();
             foreach (var k in pressNext) { _held.Add(k); _down.Add(k); }
-            foreach (var k in releaseNext) { _held.Remove(k); _up.Add(k); }
+            foreach (var k in releaseNext) _held.Remove(k);
             pressNext.Clear();
             releaseNext.Clear();
             mouseDelta = mouseDeltaNext;
@@ -80,7 +76,6 @@ namespace UnityEngine
         {
             _held.Clear();
             _down.Clear();
-            _up.Clear();
             pressNext.Clear();
             releaseNext.Clear();
             mouseDelta = mouseDeltaNext = Vector2.zero;

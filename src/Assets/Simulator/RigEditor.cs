@@ -331,7 +331,7 @@ public class RigEditor : MonoBehaviour
                 if (a.dmxStart <= b.dmxStart + Channels(b) - 1 && b.dmxStart <= a.dmxStart + Channels(a) - 1)
                     return $"Lights {j + 1} and {i + 1} use the same DMX channels";
                 if (a.group == b.group && (a.octave >= 0 && a.octave == b.pointOctave || b.octave >= 0 && b.octave == a.pointOctave))
-                    return $"Lights {j + 1} and {i + 1}: octave {(a.octave == b.pointOctave ? a.octave : b.octave)} is both colours and positions";
+                    return $"Lights {j + 1} and {i + 1}: octave {(a.octave >= 0 && a.octave == b.pointOctave ? a.octave : b.octave)} is both colours and positions";
             }
         }
         return null;

@@ -48,9 +48,7 @@ namespace UnityEngine
             }
             try
             {
-                var result = m.Invoke(mb, args);
-                if (result is IEnumerator routine && (name == "Start"))
-                    StartCoroutine(mb, routine);
+                m.Invoke(mb, args);
             }
             catch (TargetInvocationException e)
             {

@@ -321,13 +321,14 @@ namespace UnityEngine
             }
 
             var all = Object.FindObjectsByType<Collider>().Where(c => c.enabled && !c.isTrigger).ToList();
+            var bodyOf = all.ToDictionary(c => c, c => c.attachedRigidbody);   // looked up once a step
             var touching = new Dictionary<(Collider, Collider), Collision>();
             for (int pass = 0; pass < 3; pass++)
                 foreach (var b in bodies)
-                    foreach (var own in all.Where(c => c.attachedRigidbody == b))
+                    foreach (var own in all.Where(c => bodyOf[c] == b))
                         foreach (var other in all)
                         {
-                            var ob = other.attachedRigidbody;
+                            var ob = bodyOf[other];
                             if (ob == b) continue;
                             if (ob != null && !ob.isKinematic && bodies.IndexOf(ob) < bodies.IndexOf(b)) continue;   // each pair once
                             if ((own.WorldCenter - other.WorldCenter).magnitude > own.BoundingRadius + other.BoundingRadius + ContactOffset) continue;
@@ -338,13 +339,13 @@ namespace UnityEngine
             {
                 var (own, other) = kv.Key;
                 var c = kv.Value;
-                Send(own.attachedRigidbody.gameObject, c);
+                Send(bodyOf[own].gameObject, c);
                 var back = new Collision
                 {
-                    rigidbody = own.attachedRigidbody, collider = own, impulse = -c.impulse,
+                    rigidbody = bodyOf[own], collider = own, impulse = -c.impulse,
                     contacts = new[] { new ContactPoint { point = c.contacts[0].point, normal = -c.contacts[0].normal } }
                 };
-                Send(other.attachedRigidbody != null ? other.attachedRigidbody.gameObject : other.gameObject, back);
+                Send(bodyOf[other] != null ? bodyOf[other].gameObject : other.gameObject, back);
             }
         }
 

@@ -120,21 +120,9 @@ public class Piano : MonoBehaviour
         GUI.Label(new Rect(x, y + 2f, 60f, 22f), "Piano", SimUI.Title);
         x += 64f;
 
-        // Group, 1 to 16
-        GUI.Label(new Rect(x, y + 3f, 46f, 20f), "Group", SimUI.Small);
-        x += 46f;
-        if (GUI.Button(new Rect(x, y, 20f, 22f), "-", SimUI.TinyButton) && _group > 1) _group--;
-        GUI.Label(new Rect(x + 24f, y + 2f, 22f, 20f), _group.ToString());
-        if (GUI.Button(new Rect(x + 46f, y, 20f, 22f), "+", SimUI.TinyButton) && _group < 16) _group++;
-        x += 82f;
-
-        // Octave, 0 to 7 (note = 24 + octave * 12 + key)
-        GUI.Label(new Rect(x, y + 3f, 46f, 20f), "Octave", SimUI.Small);
-        x += 46f;
-        if (GUI.Button(new Rect(x, y, 20f, 22f), "-", SimUI.TinyButton) && _octave > 0) _octave--;
-        GUI.Label(new Rect(x + 24f, y + 2f, 22f, 20f), _octave.ToString());
-        if (GUI.Button(new Rect(x + 46f, y, 20f, 22f), "+", SimUI.TinyButton) && _octave < 7) _octave++;
-        x += 90f;
+        // Group, 1 to 16, and octave, 0 to 7 (note = 24 + octave * 12 + key)
+        x = Stepper(x, y, "Group", ref _group, 1, 16) + 82f;
+        x = Stepper(x, y, "Octave", ref _octave, 0, 7) + 90f;
 
         // The twelve keys: the note plays on the mouse press
         const float keyW = 40f, keyH = 40f;
@@ -155,6 +143,17 @@ public class Piano : MonoBehaviour
         var receiver = DmxUdpReceiver.Instance;
         if (receiver == null || receiver.PluginAddress == null)
             GUI.Label(new Rect(x, y + 3f, Mathf.Max(100f, w - x - 10f), 20f), "Waiting for the Pulsyn plugin: notes are not sent yet", SimUI.Small);
+    }
+
+    // A label with - and + around the value; returns x after the label.
+    static float Stepper(float x, float y, string label, ref int value, int min, int max)
+    {
+        GUI.Label(new Rect(x, y + 3f, 46f, 20f), label, SimUI.Small);
+        x += 46f;
+        if (GUI.Button(new Rect(x, y, 20f, 22f), "-", SimUI.TinyButton) && value > min) value--;
+        GUI.Label(new Rect(x + 24f, y + 2f, 22f, 20f), value.ToString());
+        if (GUI.Button(new Rect(x + 46f, y, 20f, 22f), "+", SimUI.TinyButton) && value < max) value++;
+        return x;
     }
 
     bool Sounding(int group, int note)

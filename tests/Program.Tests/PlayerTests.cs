@@ -203,17 +203,25 @@ public class PlayerTests : PlayerScene
         Assert.Equal(ability ? new[] { State.Dash, State.Normal } : new[] { State.Normal }, states);
     }
 
-    [Fact]
-    public void DashIntoAWallBonksUntilLanding()
+    [Theory]
+    [InlineData(true)]    // in the air
+    [InlineData(false)]   // on the ground: the bonk throws the player up
+    public void DashIntoAWallBonksUntilLanding(bool jumped)
     {
         PlayerAbilities.dash = true;
-        Put(new Vector3(-4f, 1f, 0f));
+        Put(new Vector3(-5f, 1f, 0f));
         Host.MoveMouse(-450f, 0f);   // faces the left wall
-        Host.Press(KeyCode.Space);
-        Assert.True(RunUntil(() => Player.transform.position.y > 2f));
+        Host.Run(0.1f);
+        if (jumped)
+        {
+            Host.Press(KeyCode.Space);
+            Assert.True(RunUntil(() => Player.transform.position.y > 2f));
+        }
         Host.Press(KeyCode.LeftControl);
         Assert.Equal(new[] { State.Normal, State.Dash, State.Paralized, State.Normal }, States(2f));
         Assert.True(Motor.IsGrounded);
         Assert.True(Player.transform.position.x > -7.1f);
+        Hold(KeyCode.D, 0.5f);   // walks again, along the wall
+        Assert.Equal(5f, Motor.Velocity.z, 0.1f);
     }
 }

@@ -12,6 +12,8 @@ public class SpecialMovement : MonoBehaviour
 
     [Header("Dash")]
     [SerializeField] private float dashSpeed = 20f;
+    [SerializeField] private float bonkBackSpeed = 4f;
+    [SerializeField] private float bonkUpSpeed = 3f;
     [SerializeField] private float dashTime = 0.2f;
     [SerializeField] private float dashCooldown = 1f;
 
@@ -87,6 +89,8 @@ public class SpecialMovement : MonoBehaviour
         {
             bonked = true;
             EndDash();
+            // thrown back off the wall and up, so Paralized ends on the landing
+            motor.SetVelocity(-dashDirection * bonkBackSpeed + Vector3.up * bonkUpSpeed);
             return;
         }
 

@@ -50,7 +50,7 @@ public static class Program
             {
                 if (!Do(line.Trim())) break;
             }
-            catch (Exception e) when (e is FormatException || e is ArgumentException || e is IndexOutOfRangeException)
+            catch (Exception e) when (e is FormatException || e is ArgumentException || e is IndexOutOfRangeException || e is InvalidCastException)
             {
                 Console.Error.WriteLine("could not do '" + line + "': " + e.Message);
             }
@@ -94,10 +94,10 @@ public static class Program
                 Wait(0.05);
                 break;
             case "hold":
-                var key = Enum.Parse<KeyCode>(w[1]);
-                Host.KeyDown(key);
+                var keys = w[1].Split('+').Select(Enum.Parse<KeyCode>).ToArray();
+                foreach (var key in keys) Host.KeyDown(key);
                 Wait(F(w[2]));
-                Host.KeyUp(key);
+                foreach (var key in keys) Host.KeyUp(key);
                 Wait(0.05);
                 break;
             case "click":
@@ -136,6 +136,10 @@ public static class Program
                 var target = UnityEngine.Object.FindObjectsByType<Transform>().FirstOrDefault(t => t.name == w[1]);
                 if (target == null) Console.Error.WriteLine("no object named " + w[1]);
                 else target.gameObject.SendMessage(w[2], w.Length > 3 ? w[3] : null);
+                Wait(0.05);
+                break;
+            case "explode":
+                UnityEngine.Object.FindAnyObjectByType<ExplotionHandler>().ExplodeAt(new Vector3(F(w[1]), F(w[2]), F(w[3])), ExplosionType.Bullet);
                 Wait(0.05);
                 break;
             case "quit":

@@ -60,6 +60,7 @@ public static class Scenes
         {
             Block(null, "Ground", new Vector3(0f, -0.5f, 0f), new Vector3(80f, 1f, 80f));
             Block(null, "Slope", new Vector3(12f, 1.5f, 10f), new Vector3(6f, 1f, 14f)).transform.rotation = Quaternion.Euler(-20f, 0f, 0f);
+            Block(null, "Steep slope", new Vector3(5f, 3.3f, 10f), new Vector3(6f, 1f, 10f)).transform.rotation = Quaternion.Euler(-45f, 0f, 0f);
             Block(null, "Wall left", new Vector3(-8f, 4f, 0f), new Vector3(1f, 8f, 30f));
             Block(null, "Wall right", new Vector3(8f, 4f, -6f), new Vector3(1f, 8f, 12f));
 

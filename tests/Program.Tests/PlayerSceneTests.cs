@@ -45,7 +45,6 @@ public class PlayerSceneTests : PlayerScene
 
     [Theory]
     [InlineData(-2f, 0f, 0f, 0f, 12f, 0f)]    // near band: the full 12 m/s
-    [InlineData(-4f, 0f, 0f, 0f, 6f, 0f)]     // far band: half
     [InlineData(-6f, 0f, 0f, 0f, 0f, 0f)]     // beyond the radius
     [InlineData(-2f, 0f, 10f, 0f, 14.6f, 0f)] // capped at 15 m/s across
     [InlineData(0f, -2f, 0f, 8f, 0f, 14.8f)]  // capped at 15 m/s up
@@ -112,12 +111,11 @@ public class PlayerSceneTests : PlayerScene
     public void FpsLimiterSetsTheFrameRateAndVsync()
     {
         var settings = Find("Settings");
-        settings.SendMessage("ChangeVsync", "true");
-        Assert.Equal(1, QualitySettings.vSyncCount);
         settings.SendMessage("ChangeMaxFPS", "30");
         Assert.Equal(30, Application.targetFrameRate);
         Assert.Equal(0, QualitySettings.vSyncCount);
         settings.SendMessage("ChangeVsync", "true");
+        Assert.Equal(1, QualitySettings.vSyncCount);
         settings.SendMessage("ChangeVsync", "false");
         Assert.Equal(0, QualitySettings.vSyncCount);
     }

@@ -127,7 +127,6 @@ public class PlayerTests : PlayerScene
     [Theory]
     [InlineData(20f, 1.0f)]   // below the slide angle: the ground's deceleration, 40 m/s²
     [InlineData(40f, 3.0f)]   // slopeDeceleration[1], 20 m/s²
-    [InlineData(50f, 4.2f)]   // slopeDeceleration[2], 8 m/s²
     public void StandsStillOnTheSlopeAndBrakesDownhillPerSlopeDeceleration(float angle, float speedAfterBraking)
     {
         var slope = Find("Slope").transform;

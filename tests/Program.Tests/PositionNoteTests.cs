@@ -1,27 +1,19 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
 using System.Text.Json;
 using UnityEngine;
 using Xunit;
 
-public class PositionNoteTests : SceneTest, IDisposable
+public class PositionNoteTests : PluginTest
 {
-    int _port;
-    UdpClient _plugin;
     readonly List<string> _got = new List<string>();
 
     /// <summary>The simulator with two heads, the plugin's edit port bound here; the first head selected on the Aim tab.</summary>
     DmxMovingHead Start()
     {
-        _port = FreePort();
-        int editPort = FreePort();
-        _plugin = new UdpClient(new IPEndPoint(IPAddress.Loopback, editPort));
-        Scenes.Simulator(_port, editPort);
-        SendRig(_port, Aim.Rig(("h1", "mh", 11), ("h2", "mh", 21)));
+        Start(null);
+        SendRig(Port, Aim.Rig(("h1", "mh", 11), ("h2", "mh", 21)));
         Assert.True(RunUntil(() => Aim.Lamp("h2") != null && RigEditor.Instance.TryGetPoints("h2", out _, out _)));
         Click("Aim / Move");
         Click("1");
@@ -30,11 +22,7 @@ public class PositionNoteTests : SceneTest, IDisposable
 
     bool Got(Func<string, bool> match, out string msg)
     {
-        while (_plugin.Available > 0)
-        {
-            var from = new IPEndPoint(IPAddress.Any, 0);
-            _got.Add(Encoding.UTF8.GetString(_plugin.Receive(ref from)));
-        }
+        while (Plugin.Available > 0) _got.Add(Take());
         msg = _got.FirstOrDefault(match);
         return _got.Remove(msg);
     }
@@ -75,7 +63,7 @@ public class PositionNoteTests : SceneTest, IDisposable
 
         // the solved pan and tilt, played as DMX, point the head's beam at the spot
         int pan = (int)Math.Round(p.GetProperty("pan").GetSingle() * 65535), tilt = (int)Math.Round(p.GetProperty("tilt").GetSingle() * 65535);
-        SendFrame(_port, (11, (byte)(pan >> 8)), (12, (byte)pan), (13, (byte)(tilt >> 8)), (14, (byte)tilt));
+        SendFrame(Port, (11, (byte)(pan >> 8)), (12, (byte)pan), (13, (byte)(tilt >> 8)), (14, (byte)tilt));
         var beam = Aim.Beam(head.lamp);
         Assert.True(RunUntil(() => DmxUdpReceiver.Instance.Get(13) == tilt >> 8));
         Host.Run(2f);                                // turning takes at most 540° at 300°/s
@@ -117,11 +105,5 @@ public class PositionNoteTests : SceneTest, IDisposable
         var p = Edit("h1").GetProperty("points")[0];
         Assert.NotEqual(h1.GetProperty("points")[0].GetProperty("pan").GetSingle(), p.GetProperty("pan").GetSingle(), 3);
         Assert.InRange(Vector3.Distance(spot, At(p)), 0f, 0.01f);
-    }
-
-    public new void Dispose()
-    {
-        _plugin?.Dispose();
-        base.Dispose();
     }
 }

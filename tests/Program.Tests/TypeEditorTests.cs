@@ -36,6 +36,23 @@ public class TypeEditorTests : PluginTest
     }
 
     [Fact]
+    public void TheSavedTypeKeepsItsDimmerRange()
+    {
+        Start(TwoPars);
+        ClickInRow("B", "Par");
+        Click("Copy this type…");
+        ClickInRow("Dimmer", "255");
+        for (int i = 0; i < 3; i++) Host.Press(KeyCode.Backspace);
+        Host.Type("200");
+        Click("Save and use");
+        Edit();
+
+        ClickInRow("B", "Par (my copy)");
+        Click("Edit this type…");   // opens the saved type
+        Assert.NotNull(Control("200", "field"));
+    }
+
+    [Fact]
     public void AnEditedOwnTypeGoesAlongAlthoughTheProjectHasIt()
     {
         Start(TwoPars.Replace("'library':[", "'library':[{'typeId':'my_own','label':'Own','channels':['dimmer']},")

@@ -32,16 +32,16 @@ public class Piano : MonoBehaviour
     // The area the panel covers on screen; empty while it is hidden.
     public static Rect PanelRect { get; private set; }
 
-    static Piano Instance;
+    static Piano _instance;
 
     void Awake()
     {
-        Instance = this;
+        _instance = this;
     }
 
     void OnDestroy()
     {
-        if (Instance == this) Instance = null;
+        if (_instance == this) _instance = null;
         PanelRect = Rect.zero;
         SimUI.BottomInset = 0f;
         _udp?.Close();
@@ -61,9 +61,9 @@ public class Piano : MonoBehaviour
     /// <summary>Plays a note briefly: note on now, note off a moment later.</summary>
     public static void Tap(int group, int note)
     {
-        if (Instance == null) return;
-        Instance.Send(group, note, true);
-        Instance._offs.Add(new PendingOff { group = group, note = note, at = Time.unscaledTime + TapLength });
+        if (_instance == null) return;
+        _instance.Send(group, note, true);
+        _instance._offs.Add(new PendingOff { group = group, note = note, at = Time.unscaledTime + TapLength });
     }
 
     void Send(int group, int note, bool on)
@@ -136,7 +136,7 @@ public class Piano : MonoBehaviour
                 Tap(_group, note);
                 e.Use();
             }
-            GUI.Button(r, NoteNames[k], Sounding(_group, note) ? SimUI.AccentButton : GUI.skin.button);
+            GUI.Button(r, NoteNames[k]);
         }
         x += 12 * (keyW + 4f) + 10f;
 
@@ -154,12 +154,5 @@ public class Piano : MonoBehaviour
         GUI.Label(new Rect(x + 24f, y + 2f, 22f, 20f), value.ToString());
         if (GUI.Button(new Rect(x + 46f, y, 20f, 22f), "+", SimUI.TinyButton) && value < max) value++;
         return x;
-    }
-
-    bool Sounding(int group, int note)
-    {
-        foreach (var o in _offs)
-            if (o.group == group && o.note == note) return true;
-        return false;
     }
 }

@@ -256,30 +256,20 @@ namespace UnityEngine
         static void Advance(Coroutine co)
         {
             co.waitingFor = null;
-            while (!co.stopped && co.stack.Count > 0)
+            if (!co.stopped)
             {
-                var top = co.stack.Peek();
-                bool more;
-                try { more = top.MoveNext(); }
+                bool more = false;
+                try { more = co.routine.MoveNext(); }
                 catch (Exception e)
                 {
                     Debug.LogException(e);
                     co.stopped = true;
-                    break;
                 }
-                if (!more)
+                if (more)
                 {
-                    co.stack.Pop();
-                    continue;
+                    co.waitingFor = co.routine.Current;
+                    return;
                 }
-                var y = top.Current;
-                if (y is IEnumerator nested)
-                {
-                    co.stack.Push(nested);
-                    continue;
-                }
-                co.waitingFor = y;
-                return;
             }
             co.done = true;
         }

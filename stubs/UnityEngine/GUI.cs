@@ -9,9 +9,9 @@ using System.Linq;
 namespace UnityEngine
 {
     public enum EventType { MouseDown = 0, MouseUp = 1, MouseDrag = 3, KeyDown = 4, KeyUp = 5, Repaint = 7, Used = 12 }
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight }
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
-    public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
+    public enum TextAnchor { MiddleLeft = 3, MiddleCenter }
+    public enum FontStyle { Bold = 1 }
+    public enum ScaleMode { StretchToFill }
 
     public sealed class Event
     {

@@ -50,7 +50,6 @@ namespace UnityEngine
             Screen.height = height;
         }
 
-        public static void SetProductName(string name) => Application.productName = name;
         public static void SetDataFolder(string path) => Application.persistentDataPath = path;
 
         /// <summary>What the windows showed in the last repaint, one control a line: x y kind text.</summary>

@@ -8,8 +8,8 @@ using System.Linq;
 namespace UnityEngine
 {
     public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-    public enum PhysicsMaterialCombine { Average, Minimum, Multiply, Maximum }
+    public enum QueryTriggerInteraction { Ignore = 1 }
+    public enum PhysicsMaterialCombine { Minimum = 1, Multiply, Maximum }
 
     public sealed class PhysicsMaterial : Object
     {
@@ -28,7 +28,6 @@ namespace UnityEngine
         public Vector3 linearVelocity { get; set; }
         public float mass { get; set; } = 1f;
         public bool useGravity { get; set; } = true;
-        public bool isKinematic { get; set; }
 
         public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
         {
@@ -48,8 +47,6 @@ namespace UnityEngine
 
     public abstract class Collider : Component
     {
-        public bool enabled { get; set; } = true;
-        public bool isTrigger { get; set; }
         public PhysicsMaterial sharedMaterial { get; set; }
 
         public Rigidbody attachedRigidbody
@@ -155,7 +152,6 @@ namespace UnityEngine
         public Vector3 center { get; set; }
         public float radius { get; set; } = 0.5f;
         public float height { get; set; } = 2f;
-        public int direction { get; set; } = 1;
 
         internal override Vector3 WorldCenter => transform.TransformPoint(center);
 
@@ -164,18 +160,15 @@ namespace UnityEngine
             get
             {
                 var s = transform.lossyScale;
-                float a = direction == 0 ? s.y : s.x, b = direction == 2 ? s.y : s.z;
-                return radius * Mathf.Max(Mathf.Abs(a), Mathf.Abs(b));
+                return radius * Mathf.Max(Mathf.Abs(s.x), Mathf.Abs(s.z));
             }
         }
 
         void Segment(out Vector3 a, out Vector3 b)
         {
             var s = transform.lossyScale;
-            Vector3 axis = direction == 0 ? Vector3.right : direction == 2 ? Vector3.forward : Vector3.up;
-            float along = Mathf.Abs(direction == 0 ? s.x : direction == 2 ? s.z : s.y);
-            float half = Mathf.Max(height * along * 0.5f - WorldRadius, 0f);
-            Vector3 w = transform.rotation * axis * half;
+            float half = Mathf.Max(height * Mathf.Abs(s.y) * 0.5f - WorldRadius, 0f);
+            Vector3 w = transform.rotation * Vector3.up * half;
             a = WorldCenter - w;
             b = WorldCenter + w;
         }
@@ -219,7 +212,6 @@ namespace UnityEngine
         public float distance { get; set; }
         public Collider collider { get; set; }
         public Transform transform => collider != null ? collider.transform : null;
-        public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
     }
 
     public struct ContactPoint
@@ -235,7 +227,6 @@ namespace UnityEngine
         public Vector3 impulse { get; internal set; }
         public ContactPoint[] contacts { get; internal set; }
         public int contactCount => contacts.Length;
-        public GameObject gameObject => collider.gameObject;
     }
 
     public static class Physics
@@ -252,9 +243,8 @@ namespace UnityEngine
             return a + ab * Mathf.Clamp01(Vector3.Dot(p - a, ab) / l);
         }
 
-        static IEnumerable<Collider> Colliders(int layerMask, QueryTriggerInteraction q) =>
-            Object.FindObjectsByType<Collider>().Where(c => c.enabled && (layerMask & (1 << c.gameObject.layer)) != 0
-                && !(c.isTrigger && q == QueryTriggerInteraction.Ignore));
+        static IEnumerable<Collider> Colliders(int layerMask) =>
+            Object.FindObjectsByType<Collider>().Where(c => (layerMask & (1 << c.gameObject.layer)) != 0);
 
         /// <summary>Sphere tracing along the ray; colliders that hold (or touch) the start are not hit.</summary>
         static bool Trace(Collider c, Vector3 origin, Vector3 dir, float radius, float maxDistance, out RaycastHit hit)
@@ -280,7 +270,7 @@ namespace UnityEngine
         public static RaycastHit[] RaycastAll(Ray ray, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
             var hits = new List<RaycastHit>();
-            foreach (var c in Colliders(layerMask, queryTriggerInteraction))
+            foreach (var c in Colliders(layerMask))
                 if (Trace(c, ray.origin, ray.direction, 0f, maxDistance, out var h))
                     hits.Add(h);
             return hits.ToArray();
@@ -291,7 +281,7 @@ namespace UnityEngine
         {
             hitInfo = default;
             bool found = false;
-            foreach (var c in Colliders(layerMask, queryTriggerInteraction))
+            foreach (var c in Colliders(layerMask))
                 if (Trace(c, origin, direction.normalized, radius, maxDistance, out var h) && (!found || h.distance < hitInfo.distance))
                 {
                     hitInfo = h;
@@ -302,13 +292,13 @@ namespace UnityEngine
 
         public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask,
             QueryTriggerInteraction queryTriggerInteraction) =>
-            Colliders(layerMask, queryTriggerInteraction).Where(c => c.SegmentDistance(point0, point1, out _) < radius).ToArray();
+            Colliders(layerMask).Where(c => c.SegmentDistance(point0, point1, out _) < radius).ToArray();
 
         // ---- the step -------------------------------------------------------------
 
         internal static void Simulate(float dt)
         {
-            var bodies = Object.FindObjectsByType<Rigidbody>().Where(b => !b.isKinematic).ToList();
+            var bodies = Object.FindObjectsByType<Rigidbody>().ToList();
             foreach (var b in bodies)
             {
                 var v = b.linearVelocity + b.pendingVelocity;
@@ -320,7 +310,7 @@ namespace UnityEngine
                 b.linearVelocity = v;
             }
 
-            var all = Object.FindObjectsByType<Collider>().Where(c => c.enabled && !c.isTrigger).ToList();
+            var all = Object.FindObjectsByType<Collider>().ToList();
             var bodyOf = all.ToDictionary(c => c, c => c.attachedRigidbody);   // looked up once a step
             var touching = new Dictionary<(Collider, Collider), Collision>();
             for (int pass = 0; pass < 3; pass++)
@@ -330,9 +320,9 @@ namespace UnityEngine
                         {
                             var ob = bodyOf[other];
                             if (ob == b) continue;
-                            if (ob != null && !ob.isKinematic && bodies.IndexOf(ob) < bodies.IndexOf(b)) continue;   // each pair once
+                            if (ob != null && bodies.IndexOf(ob) < bodies.IndexOf(b)) continue;   // each pair once
                             if ((own.WorldCenter - other.WorldCenter).magnitude > own.BoundingRadius + other.BoundingRadius + ContactOffset) continue;
-                            Resolve(b, own, ob != null && !ob.isKinematic ? ob : null, other, touching);
+                            Resolve(b, own, ob, other, touching);
                         }
 
             foreach (var kv in touching)

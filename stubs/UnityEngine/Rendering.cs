@@ -5,12 +5,12 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum LightType { Spot, Directional, Point }
-    public enum LightShadows { None, Hard, Soft }
-    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
+    public enum LightType { Spot, Point = 2 }
+    public enum LightShadows { None }
+    public enum CameraClearFlags { Skybox = 1, SolidColor = 2 }
     public enum TextureFormat { RGBA32 = 4 }
-    public enum TextureWrapMode { Repeat, Clamp }
-    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum TextureWrapMode { Clamp = 1 }
+    public enum FilterMode { Bilinear = 1 }
 
     public sealed class Light : Behaviour
     {
@@ -132,7 +132,6 @@ namespace UnityEngine
     /// <summary>A perspective camera; screen points are pixels from the bottom-left corner.</summary>
     public sealed class Camera : Behaviour
     {
-        public float fieldOfView { get; set; } = 60f;
         public Color backgroundColor { get; set; }
         public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
 
@@ -147,7 +146,7 @@ namespace UnityEngine
             }
         }
 
-        float TanHalf => MathF.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
+        float TanHalf => MathF.Tan(60f * 0.5f * Mathf.Deg2Rad);
         float Aspect => (float)Screen.width / Screen.height;
 
         public Ray ScreenPointToRay(Vector3 p)
@@ -169,8 +168,8 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
-    public enum LightUnit { Lumen, Candela, Lux, Nits, Ev100 }
+    public enum ShadowCastingMode { Off, On }
+    public enum LightUnit { Lumen }
 
     public class VolumeParameter<T>
     {
@@ -224,9 +223,9 @@ namespace UnityEngine.Rendering
 
 namespace UnityEngine.Rendering.HighDefinition
 {
-    public enum TonemappingMode { None, Neutral, ACES, Custom, External }
-    public enum LocalVolumetricFogFalloffMode { Linear, Exponential }
-    public enum LocalVolumetricFogBlendingMode { Overwrite, Additive, Multiply, Min, Max }
+    public enum TonemappingMode { None, ACES = 2 }
+    public enum LocalVolumetricFogFalloffMode { Linear }
+    public enum LocalVolumetricFogBlendingMode { Additive = 1 }
 
     public sealed class Bloom : VolumeComponent
     {

@@ -14,13 +14,11 @@ namespace UnityEngine
 {
     public enum KeyCode
     {
-        None = 0, Backspace = 8, Tab = 9, Return = 13, Escape = 27, Space = 32,
-        Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
-        A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
-        Delete = 127,
+        None = 0, Backspace = 8, Escape = 27, Space = 32,
+        A = 97, D = 100, F = 102, K = 107, L = 108, M = 109, S = 115, W = 119, Z = 122,
         UpArrow = 273, DownArrow, RightArrow, LeftArrow,
-        F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
-        RightShift = 303, LeftShift, RightControl, LeftControl, RightAlt, LeftAlt,
+        F9 = 290, F12 = 293,
+        LeftShift = 304, LeftControl = 306,
     }
 
     public static class Time
@@ -96,7 +94,7 @@ namespace UnityEngine
         public static bool runInBackground { get; set; }
         public static int targetFrameRate { get; set; } = -1;
         public static string companyName => "DefaultCompany";
-        public static string productName { get; internal set; } = "Light";
+        public static string productName => "Light";
 
         public static string dataPath => Path.Combine(AppContext.BaseDirectory, "Assets");
         public static string streamingAssetsPath => Path.Combine(dataPath, "StreamingAssets");
@@ -204,9 +202,7 @@ namespace UnityEngine
                 case null: return null;
                 case string s: return JsonValue.Create(s);
                 case bool b: return JsonValue.Create(b);
-                case Enum e: return JsonValue.Create(Convert.ToInt32(e, CultureInfo.InvariantCulture));
                 case float f: return JsonValue.Create(f);
-                case double d: return JsonValue.Create(d);
                 case int i: return JsonValue.Create(i);
                 case IList list:
                     var arr = new JsonArray();
@@ -231,17 +227,13 @@ namespace UnityEngine
             if (node == null) return type.IsValueType ? Activator.CreateInstance(type) : null;
             if (type == typeof(string)) return node.GetValue<string>();
             if (type == typeof(bool)) return node.GetValue<bool>();
-            if (type.IsEnum) return Enum.ToObject(type, node.GetValue<int>());
             if (type.IsPrimitive) return Convert.ChangeType(node.GetValue<double>(), type, CultureInfo.InvariantCulture);
             if (typeof(IList).IsAssignableFrom(type))
             {
-                Type item = type.IsArray ? type.GetElementType() : type.GetGenericArguments()[0];
+                Type item = type.GetGenericArguments()[0];
                 var list = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(item));
                 foreach (var n in node.AsArray()) list.Add(Read(n, item, null));
-                if (!type.IsArray) return list;
-                var array = Array.CreateInstance(item, list.Count);
-                list.CopyTo(array, 0);
-                return array;
+                return list;
             }
             object obj = current ?? Activator.CreateInstance(type, true);
             ReadInto(node as JsonObject, obj);

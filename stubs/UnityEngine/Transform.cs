@@ -92,7 +92,6 @@ namespace UnityEngine
 
         static float Div(float a, float b) => b != 0f ? a / b : 0f;
 
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
 
         public bool IsChildOf(Transform other)

@@ -45,7 +45,10 @@ public class ParalizedMovement : MonoBehaviour
 
     public void OnJustLanded()
     {
-        normalMovement.CancelJump();
+        if (!grounded)
+        {
+            normalMovement.CancelJump();
+        }
         grounded = true;
     }
 }

@@ -192,7 +192,7 @@ public class ScreenCaptureController : MonoBehaviour
                 CaptureSequenceFrame(sequenceFolder, frameNumber);
                 frameNumber++;
 
-                nextCaptureTime = now + captureInterval;
+                nextCaptureTime += captureInterval;
             }
         }
 

@@ -55,7 +55,11 @@ public class DmxFogMachine : MonoBehaviour
     bool _logged;
 
     void OnEnable() => SimAtmosphere.Machines.Add(this);
-    void OnDisable() => SimAtmosphere.Machines.Remove(this);
+    void OnDisable()
+    {
+        SimAtmosphere.Machines.Remove(this);
+        foreach (var p in _puffs) if (p.fog != null) p.fog.gameObject.SetActive(false);   // switched off: its plume goes too
+    }
 
     void OnDestroy()
     {
@@ -128,7 +132,7 @@ public class DmxFogMachine : MonoBehaviour
         float e = 1f - Mathf.Pow(1f - t, 2.2f);                  // fast expansion, then it barely grows
         float size = Mathf.Lerp(startSize, endSize, e);
         float fade = Mathf.Clamp01(p.age / 0.15f);               // quick puff-out at birth
-        float body = 1f - Mathf.SmoothStep(0.55f, 1f, t);        // gradually dissipates
+        float body = 1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.55f, 1f, t)); // gradually dissipates
         float s    = p.strength * fade * body / (size / startSize);
 
         var fp = p.fog.parameters;

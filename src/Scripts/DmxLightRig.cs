@@ -99,6 +99,7 @@ public class DmxLightRig : MonoBehaviour
                 if (lamp.targetLight == null) lamp.targetLight = go.GetComponentInChildren<Light>();
                 if (lamp.lampRenderer == null) lamp.lampRenderer = go.GetComponentInChildren<Renderer>();
                 Configure(lamp, i);
+                lamp.Init();
                 continue;
             }
 
@@ -129,6 +130,7 @@ public class DmxLightRig : MonoBehaviour
             lamp2.targetLight = spot;
             lamp2.lampRenderer = body.GetComponent<Renderer>();
             Configure(lamp2, i);
+            lamp2.Init();
         }
 
         if (Camera.main != null)

@@ -113,6 +113,23 @@ public class AimTests : SceneTest
     }
 
     [Fact]
+    public void AHungHeadMovedAlongTheCeilingKeepsItsTurn()
+    {
+        int port = FreePort();
+        Scenes.Simulator(port, FreePort());
+        SendRig(port, Aim.Rig(("h", "mh", 1)));
+        DmxLamp h = null;
+        Assert.True(RunUntil(() => (h = Aim.Lamp("h")) != null));
+        Click("Aim / Move");
+        Click("1");
+        var hung = h.transform.rotation;
+        var spot = new Vector3(2f, 2.2f, -1f);
+        Aim.ClickAt(spot);
+        Assert.InRange(Vector3.Distance(spot + Vector3.down * 0.01f, h.transform.position), 0f, 0.01f);
+        Assert.InRange(Aim.Turn(hung, h.transform.rotation), 0f, 0.01f);
+    }
+
+    [Fact]
     public void PlacementSavedAfterHalfASecondLoadedNextStartOldSaveCopiedOnce()
     {
         string data = Path.Combine(DataFolder, "unity3d", "Co", "Sim");

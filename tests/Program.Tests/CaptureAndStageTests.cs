@@ -7,7 +7,7 @@ public class CaptureAndStageTests : SceneTest
 {
     [Theory]
     [InlineData(ScreenCaptureController.SequenceMode.EveryFrame, 31, 31)]   // the frames of both presses and the 29 between
-    [InlineData(ScreenCaptureController.SequenceMode.FixedFrameRate, 5, 6)]
+    [InlineData(ScreenCaptureController.SequenceMode.FixedFrameRate, 12, 13)]   // 24 a second, not rounded to whole frames
     public void F12TakesOneShotF9StartsAndStopsASequence(ScreenCaptureController.SequenceMode mode, int min, int max)
     {
         string root = Path.Combine(Directory.GetParent(Application.dataPath).FullName, "ScreenCaptures");
@@ -17,7 +17,7 @@ public class CaptureAndStageTests : SceneTest
         {
             Host.Load("capture", () =>
                 Scenes.Set(Scenes.Set(new GameObject("Screen Capture").AddComponent<ScreenCaptureController>(),
-                    "sequenceMode", mode), "sequenceFrameRate", 10f));
+                    "sequenceMode", mode), "sequenceFrameRate", 24f));
             Host.Step();
             Host.Press(KeyCode.F12);
             Host.Step();

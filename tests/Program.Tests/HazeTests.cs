@@ -27,8 +27,9 @@ public class HazeTests : SceneTest
     {
         int port = FreePort();
         Scenes.Simulator(port, FreePort());
-        SendRig(port, "{\"revision\":1,\"library\":[{\"typeId\":\"hz\",\"category\":\"Fog\",\"channels\":[\"fog\",\"fan\"]}]," +
-                      "\"fixtures\":[{\"id\":\"hz1\",\"typeId\":\"hz\",\"dmxStartChannel\":1}]}");
+        string rig = "{\"revision\":1,\"library\":[{\"typeId\":\"hz\",\"category\":\"Fog\",\"channels\":[\"fog\",\"fan\"]}]," +
+                     "\"fixtures\":[{\"id\":\"hz1\",\"typeId\":\"hz\",\"dmxStartChannel\":1}]}";
+        SendRig(port, rig);
         Assert.True(RunUntil(() => Object.FindAnyObjectByType<DmxFogMachine>() != null));
         float clear = Setting<Fog>().meanFreePath.value;
         Assert.Equal(0, Puffs);
@@ -36,6 +37,8 @@ public class HazeTests : SceneTest
         Hazer(port, 255);
         Host.Run(10f, 0.1f);
         Assert.InRange(Puffs, 2, 40);
+        float densest = Object.FindObjectsByType<LocalVolumetricFog>().Min(f => f.parameters.meanFreePath);
+        Assert.True(densest < 0.15f, "fresh puff " + densest);   // about denseMeanFreePath (0.08) at full output
         float thick = Atmosphere.MachineHaze01, hazy = Setting<Fog>().meanFreePath.value;
         Assert.True(thick > 0.1f, "machine haze " + thick);
         Assert.True(hazy < clear - 0.5f, "fog " + hazy);
@@ -45,6 +48,11 @@ public class HazeTests : SceneTest
         Assert.Equal(0, Puffs);
         Assert.True(Atmosphere.MachineHaze01 < thick * 0.95f);
         Assert.True(Setting<Fog>().meanFreePath.value > hazy);
+
+        Hazer(port, 255);
+        Host.Run(1f, 0.1f);
+        SendRig(port, rig.Replace("1}]}", "1,\"enabled\":false}]}"));   // switched off in the rig: its puffs go too
+        Assert.True(RunUntil(() => Puffs == 0));
 
         Assert.Equal(0.35f, Setting<Bloom>().intensity.value);
         Assert.Equal(TonemappingMode.ACES, Setting<Tonemapping>().mode.value);

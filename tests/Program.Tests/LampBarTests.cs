@@ -24,6 +24,13 @@ public class LampBarTests : SceneTest
         }), "the HUD does not show the lamps' colours");
         Assert.True(Shows("DMX: receiving from bridge"));
         Assert.Contains(Host.Controls, c => c.text.StartsWith("IP for the bridge: ") && c.text.Contains("(port 5052;"));
+
+        Aim.Key(KeyCode.L);   // the room lights on: the aimer moves lamp 1 onto the bar's floor
+        Click("1");
+        Aim.Key(KeyCode.M);
+        var place = new Vector3(-2f, 0f, -3f);
+        Aim.ClickAt(place);
+        Assert.InRange(Vector3.Distance(place + Vector3.up * 0.3f, lamps[0].transform.position), 0f, 0.01f);
     }
 
     [Fact]
@@ -48,6 +55,7 @@ public class LampBarTests : SceneTest
         var lamps = Object.FindAnyObjectByType<DmxLightRig>().GetComponentsInChildren<DmxLamp>();
         Assert.Equal(new[] { 10, 14, 18 }, lamps.Select(l => l.startAddress));
         Assert.All(lamps, l => Assert.True(l.gameObject.activeSelf && l.targetLight.transform.IsChildOf(l.transform)));
+        Assert.Equal(3, Object.FindObjectsByType<Renderer>().Count(r => r.name.StartsWith("Lens Lamp ")));   // no renderer in the template: a lens each
 
         SendFrame(port, (14, 200));
         Assert.True(RunUntil(() => Shows("Lamp 2  @14   R200 G0 B0")));

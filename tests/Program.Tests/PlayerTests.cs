@@ -109,6 +109,7 @@ public class PlayerTests : PlayerScene
     [Theory]
     [InlineData(3f, 1.4f, 6.3f)]    // pressed just before landing: jumps on landing
     [InlineData(3f, 2.6f, 0f)]      // pressed too early: the buffer has run out
+    [InlineData(4f, 1.3f, 6.9f)]    // pressed in the frame before landing: still jumps
     [InlineData(10f, 1.6f, 11.4f)]  // landing fast: the pound jump goes higher
     public void JumpBufferAndPoundJump(float dropFrom, float pressBelow, float jumpSpeed)
     {

@@ -77,6 +77,8 @@ public class RigEditorTests : PluginTest
     {
         Start(TwoPars);
         Click("+ Add light");
+        var cancel = Control("Cancel");   // the picker lies in the panel: clicks there don't reach the aimer
+        Assert.True(RigEditor.PanelRect.Contains(new Vector2(cancel.rect.x, cancel.rect.yMax - 1f)));
         Click("Par   (5 channels)");
 
         var added = EditOf("fixtures")[2];

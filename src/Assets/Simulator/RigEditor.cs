@@ -370,7 +370,7 @@ public class RigEditor : MonoBehaviour
         // for the buttons under it
         var rigNow = Rig;
         float boxH = Mathf.Min(_edit.Count * RowH + 4f, Mathf.Max(60f, screenH - 110f));
-        float panelH = !_open ? 28f : rigNow == null ? 84f : _typeEditor.Active ? Mathf.Max(340f, screenH - 40f) : boxH + 112f;
+        float panelH = !_open ? 28f : rigNow == null ? 84f : _typeEditor.Active ? Mathf.Max(340f, screenH - 40f) : _picking ? Mathf.Max(boxH, 150f) + 112f : boxH + 112f;
         var rect = new Rect(left - 4f, top - 4f, 568f, panelH + 8f);
         PanelRect = rect;
         SimUI.Panel(rect);
@@ -582,8 +582,8 @@ public class RigEditor : MonoBehaviour
             if (typed.Count == 0)
             {
                 GUI.Label(new Rect(8f, vy, listW, 40f),
-                    FixtureBank.Ready ? "No match. Try fewer words, or press New type… and list the lamp's channels yourself."
-                    : FixtureBank.Error != null ? "The fixture bank could not be read: " + FixtureBank.Error
+                    FixtureBank.Error != null ? "The fixture bank could not be read: " + FixtureBank.Error
+                    : FixtureBank.Ready ? "No match. Try fewer words, or press New type… and list the lamp's channels yourself."
                     : "Loading the fixture bank…", SimUI.Small);
             }
             else if (typed.Count >= 60)

@@ -184,8 +184,8 @@ public class LampAimer : MonoBehaviour
         if (_cam == null) return false;
 
         var ray = _cam.ScreenPointToRay(SimUI.ToScreen(guiPos));
-        // Lamps spawned by the rig only skip themselves; other lamps skip their whole root.
-        var own = lamp.spawnedByRig ? lamp.transform : lamp.transform.root;
+        // A lamp only skips itself: its root may hold the room too (the lamp bar's floor).
+        var own = lamp.transform;
         float best = float.MaxValue;
         bool found = false;
         foreach (var h in Physics.RaycastAll(ray, 500f, ~0, QueryTriggerInteraction.Ignore))
@@ -228,8 +228,8 @@ public class LampAimer : MonoBehaviour
         {
             // Keep the base's yaw on ceiling and floor; on a wall stand it off the wall.
             float keepYaw = t.eulerAngles.y;
-            if (n.y > 0.7f)       t.rotation = Quaternion.Euler(0f, keepYaw, 0f);        // ceiling
-            else if (n.y < -0.7f) t.rotation = Quaternion.Euler(180f, keepYaw, 0f);      // floor
+            if (n.y > 0.7f)       t.rotation = Quaternion.Euler(0f, keepYaw, 0f);        // floor
+            else if (n.y < -0.7f) t.rotation = Quaternion.Euler(0f, keepYaw, 180f);      // ceiling
             else                  t.rotation = Quaternion.FromToRotation(Vector3.up, n); // wall
             t.position = hit.point + n * 0.01f;                                          // just proud of the surface
         }

@@ -126,11 +126,11 @@ public class DmxLightRig : MonoBehaviour
             spot.range = height * 3f;
             spot.shadows = LightShadows.None;   // many volumetric lights: shadow maps would be very expensive
 
-            var lamp2 = lampGo.AddComponent<DmxLamp>();
-            lamp2.targetLight = spot;
-            lamp2.lampRenderer = body.GetComponent<Renderer>();
-            Configure(lamp2, i);
-            lamp2.Init();
+            var newLamp = lampGo.AddComponent<DmxLamp>();
+            newLamp.targetLight = spot;
+            newLamp.lampRenderer = body.GetComponent<Renderer>();
+            Configure(newLamp, i);
+            newLamp.Init();
         }
 
         if (Camera.main != null)

@@ -249,7 +249,7 @@ public class DmxLamp : MonoBehaviour
             rgb = Color.white;                              // nearest slot
             float best = float.MaxValue;
             foreach (var s in info[_wheel].slots)
-                if (Mathf.Abs(s.Item1 - v) < best) { best = Mathf.Abs(s.Item1 - v); rgb = s.Item2; }
+                if (Mathf.Abs(s.dmx - v) < best) { best = Mathf.Abs(s.dmx - v); rgb = s.rgba; }
         }
         else rgb = Color.white;                             // no colour channels: fully white lamp
 

@@ -141,9 +141,8 @@ public class HouseLights : MonoBehaviour
         SimUI.Begin();
         GUI.depth = 5;
         // Keyboard first
-        var ev = Event.current;
-        if (ev.type == EventType.KeyDown && ev.keyCode == KeyCode.L && GUIUtility.keyboardControl == 0)
-        { Toggle(); ev.Use(); }
+        if (e.type == EventType.KeyDown && e.keyCode == KeyCode.L && GUIUtility.keyboardControl == 0)
+        { Toggle(); e.Use(); }
 
         float rightX = SimUI.Width - 210 - 10;
         GUI.color = IsOn ? new Color(1f, 0.9f, 0.5f) : Color.white;

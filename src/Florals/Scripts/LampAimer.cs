@@ -494,7 +494,7 @@ public class LampAimer : MonoBehaviour
         DrawPointMarkers();
         DrawPanel();
 
-        bool isMH = _selected != null && !IsMovingHead(_selected);  // effect lasers included
+        bool canAim = _selected != null && !IsMovingHead(_selected);  // effect lasers included
 
         if (ev.type == EventType.KeyDown && ev.keyCode != KeyCode.None && GUIUtility.keyboardControl == 0)
         {
@@ -502,7 +502,7 @@ public class LampAimer : MonoBehaviour
             if (ev.keyCode == KeyCode.Z && (ev.control || ev.command)) { Undo(); ev.Use(); }
             else if (ev.keyCode == KeyCode.Escape) { if (_placing >= 0) _placing = -1; else Select(null); ev.Use(); }
             else if (ev.keyCode == KeyCode.M) { _moveMode = !_moveMode; ev.Use(); }
-            else if (isMH)
+            else if (canAim)
             {
                 float dPan  = ev.keyCode == KeyCode.LeftArrow ? -step : (ev.keyCode == KeyCode.RightArrow ? step : 0f);
                 float dTilt = ev.keyCode == KeyCode.UpArrow   ?  step : (ev.keyCode == KeyCode.DownArrow  ? -step : 0f);
@@ -520,7 +520,7 @@ public class LampAimer : MonoBehaviour
         }
         if (ev.type == EventType.KeyUp) _keyHeld = false;
 
-        bool aimMode = _moveMode || IsMovingHead(_selected);   // moving heads only have move mode
+        bool moveMode = _moveMode || IsMovingHead(_selected);   // moving heads only have move mode
         if (_selected != null && ev.button == 0 && !_panelRect.Contains(ev.mousePosition)
             && !RigEditor.PanelRect.Contains(ev.mousePosition) && !Piano.PanelRect.Contains(ev.mousePosition))
         {
@@ -541,20 +541,20 @@ public class LampAimer : MonoBehaviour
             {
                 PushUndo(_selected);
                 _dragging = true;
-                if (aimMode) MoveToScreenPoint(_selected, ev.mousePosition);
+                if (moveMode) MoveToScreenPoint(_selected, ev.mousePosition);
                 else AimAtScreenPoint(_selected, ev.mousePosition);
                 ev.Use();
             }
             else if (ev.type == EventType.MouseDrag && _dragging)
             {
-                if (aimMode) MoveToScreenPoint(_selected, ev.mousePosition);
+                if (moveMode) MoveToScreenPoint(_selected, ev.mousePosition);
                 else AimAtScreenPoint(_selected, ev.mousePosition);
                 ev.Use();
             }
             else if (ev.rawType == EventType.MouseUp && _dragging)
             {
                 _dragging = false;
-                if (aimMode && IsMovingHead(_selected)) ResolvePoints(_selected);
+                if (moveMode && IsMovingHead(_selected)) ResolvePoints(_selected);
                 ev.Use();
             }
         }
@@ -672,8 +672,8 @@ public class LampAimer : MonoBehaviour
             GUI.Label(new Rect(lr.x + 6f, lr.y + 4f, listW, 20f), "Copy the points of", SimUI.Small);
             if (others.Count == 0) GUI.Label(new Rect(lr.x + 6f, lr.y + 26f, listW, 20f), "No other head has points yet.", SimUI.Small);
             for (int i = 0; i < others.Count; i++)
-                if (GUI.Button(new Rect(lr.x + 4f, lr.y + 26f + i * 24f, listW, 22f), others[i].Item1))
-                { CopyPoints(others[i].Item2); _copyList = false; }
+                if (GUI.Button(new Rect(lr.x + 4f, lr.y + 26f + i * 24f, listW, 22f), others[i].label))
+                { CopyPoints(others[i].id); _copyList = false; }
             if (Event.current.type == EventType.MouseDown && lr.Contains(Event.current.mousePosition)) Event.current.Use();
         }
 

@@ -172,14 +172,14 @@ public class FixtureTypeEditor
             // A channel with just its id is easier for the eye and means the same once read.
             channels.Add(o.Count != 1 || c.id == "none" || IsOther(c.id) ? (object)o : c.id);
         }
-        var dkey = new Dictionary<string, object>
+        var typeJson = new Dictionary<string, object>
         {
             ["typeId"] = _typeId, ["label"] = _label.Trim(), ["category"] = _category,
             ["manufacturer"] = _maker.Trim(), ["panRange"] = _pan, ["tiltRange"] = _tilt,
             ["beamAngle"] = _beam, ["source"] = "rig", ["channels"] = channels,
         };
-        var t = DmxRigData.ParseType(dkey);
-        t.bankJson = MiniJson.Write(dkey);
+        var t = DmxRigData.ParseType(typeJson);
+        t.bankJson = MiniJson.Write(typeJson);
         Saved = t;
         Active = false;
     }

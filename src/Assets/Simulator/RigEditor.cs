@@ -39,7 +39,7 @@ public class RigEditor : MonoBehaviour
         public int group = 1;     // which track's Pulsyn drives it
         public bool enabled = true;
         public int pointOctave = -1;      // -1 = no aim points
-        public DmxRigData.AimPoint[] points = new DmxRigData.AimPoint[12];
+        public DmxRigData.AimPoint[] points = new DmxRigData.AimPoint[DmxRigData.AimPoints];
     }
 
     const float RowH = 24f;

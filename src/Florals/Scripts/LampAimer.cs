@@ -322,7 +322,7 @@ public class LampAimer : MonoBehaviour
         if (!ed.TryGetPoints(fromId, out _, out var src)) return;
         if (!ed.TryGetPoints(_selected.fixtureId, out int octave, out _)) return;
 
-        var copied = new DmxRigData.AimPoint[12];
+        var copied = new DmxRigData.AimPoint[DmxRigData.AimPoints];
         int n = 0, missed = 0;
         for (int i = 0; i < src.Length; i++)
         {

@@ -236,7 +236,7 @@ public class FixtureTypeEditor
             y += 28;
         }
 
-        float listH = r.yMax - y - (54);
+        float listH = r.yMax - y - 54;
         Rect list = new Rect(r.x, y, W, listH);
         if (_choosing >= 0 && _choosing < _channels.Count) DrawChooser(list);
         else DrawChannels(list);

@@ -74,7 +74,7 @@ public class StageSet : MonoBehaviour
         const int risers = 3;
         for (int i = 0; i < risers; i++)
         {
-            float h = stageHeight * (i + 1) / (float)(risers + 1);
+            float h = stageHeight * (i + 1) / (risers + 1);
             Block(root, $"Step {i + 1}", new Vector3(stageCenterX + stageWidth / 2f - 0.6f, floorY + h / 2f,
                                       cz + stageDepth / 2f + 0.15f + (risers - 1 - i) * 0.3f),
                   new Vector3(1.0f, h, 0.3f), deckMaterial, true);

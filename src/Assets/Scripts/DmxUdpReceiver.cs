@@ -131,6 +131,7 @@ public class DmxUdpReceiver : MonoBehaviour
         {
             _client = new UdpClient(new IPEndPoint(IPAddress.Any, port));
             _running = true;
+            _portError = null;
             _thread = new Thread(ReceiveLoop) { IsBackground = true, Name = "DMX UDP" };
             _thread.Start();
             Debug.Log(string.Format("DmxUdpReceiver listening on port {0}. This computer: {1}",

@@ -193,6 +193,8 @@ public class RigEditor : MonoBehaviour
         catch (Exception e)
         {
             Debug.LogWarning("RigEditor: could not send to the plugin: " + e.Message);
+            _noReply = true;
+            _shownRevision = -1;
         }
     }
 

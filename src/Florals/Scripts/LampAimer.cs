@@ -310,7 +310,7 @@ public class LampAimer : MonoBehaviour
 
         bool any = false;
         foreach (var p in points)
-            if (p != null && head.Solve(p.at, out p.pan, out p.tilt)) any = true;
+            if (p != null && head.Solve(p.at, out float pan, out float tilt)) { p.pan = pan; p.tilt = tilt; any = true; }
         if (any) ed.SetPoints(lamp.fixtureId, octave, points);
     }
 

@@ -63,7 +63,7 @@ public class SimToolbar : MonoBehaviour
         dotStyle.normal.textColor = dot;
         float statusX = 170f;
         GUI.Label(new Rect(statusX, cy + 1, 20, 24), "●", dotStyle);
-        GUI.Label(new Rect(statusX + 18, cy + 4, Mathf.Max(100, w * 0.5f - 330f), 20), status, SimUI.Small);
+        GUI.Label(new Rect(statusX + 18, cy + 4, Mathf.Max(100, w * 0.5f - 360f), 20), status, SimUI.Small);
 
         // Middle: the three buttons, kept clear of the status and the right side
         const float tw = 120f, iw = 92f;

@@ -467,7 +467,7 @@ public class PlayerMotor : MonoBehaviour
             limitedYImpulse =
                 Mathf.Min(
                     limitedYImpulse,
-                    maxSpeed - currentVelocity.y
+                    Mathf.Max(0f, maxSpeed - currentVelocity.y)
                 );
         }
 

@@ -139,7 +139,9 @@ public static class Program
                 Wait(0.05);
                 break;
             case "explode":
-                UnityEngine.Object.FindAnyObjectByType<ExplotionHandler>().ExplodeAt(new Vector3(F(w[1]), F(w[2]), F(w[3])), ExplosionType.Bullet);
+                var handler = UnityEngine.Object.FindAnyObjectByType<ExplotionHandler>();
+                if (handler == null) Console.Error.WriteLine("no ExplotionHandler in this scene");
+                else handler.ExplodeAt(new Vector3(F(w[1]), F(w[2]), F(w[3])), ExplosionType.Bullet);
                 Wait(0.05);
                 break;
             case "quit":
